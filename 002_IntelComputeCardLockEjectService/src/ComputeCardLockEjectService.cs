@@ -275,7 +275,7 @@ namespace Intel.ComputeCardLockEjectService
 
                 using (NamedPipeServerStream pipeStream = new NamedPipeServerStream(pipeName, PipeDirection.InOut,
                                                                       ACTIVE_PIPES, PipeTransmissionMode.Byte, PipeOptions.Asynchronous,
-                                                                      0, 4096, ps))
+                                                                      0, 4096, Environment.OSVersion.Platform == PlatformID.Win32NT ? ps : null))
                 {
                     // wait for a client to connect to pipe
                     pipeStream.WaitForConnection();
