@@ -344,6 +344,12 @@ namespace CCLockEject
         /// </summary>
         private void UpdateTrayNotificationItems(string desiredText, int iResult)
         {
+            if (InvokeRequired)
+            {
+                // WMI events and process exits arrive on other threads; the icon is only safe to change on the form's.
+                Invoke(new Action<string, int>(UpdateTrayNotificationItems), desiredText, iResult);
+                return;
+            }
             if (ni == null || ni.ContextMenu == null)
             {
                 return;
@@ -547,6 +553,13 @@ namespace CCLockEject
         /// </summary>
         private void RestartTrayIconApp()
         {
+            if (InvokeRequired)
+            {
+                // The icon can only be hidden from the thread that owns the form; WMI events arrive on others.
+                Invoke(new MethodInvoker(RestartTrayIconApp));
+                return;
+            }
+
             Process _proc = Process.GetProcessById(currentProcess.Id);
 
             try
@@ -1757,8 +1770,8 @@ namespace CCLockEject
         #region User Rights
         /// <summary>
         /// Checks whether the current token has a claim carrying the well-known Administrators
-        /// group SID (S-1-5-32-544). Only administrators get enabled lock, unlock and eject menu
-        /// items.
+        /// group SID (S-1-5-32-544), or is in the Administrators role. Only administrators get
+        /// enabled lock, unlock and eject menu items.
         /// </summary>
         public static bool isAdminUser()
         {
@@ -1768,9 +1781,9 @@ namespace CCLockEject
             {
                 if (user != null)
                 {
-                    List<Claim> claims = new List<Claim>(new WindowsPrincipal(user).UserClaims);
+                    List<Claim> claims = new List<Claim>(new WindowsPrincipal(user).Claims);
                     //indicates admin rights for this user 
-                    if (claims.Find(delegate (Claim p) { return p.Value.Contains("S-1-5-32-544"); }) != null)
+                    if (claims.Find(delegate (Claim p) { return p.Value.Contains("S-1-5-32-544"); }) != null || new WindowsPrincipal(user).IsInRole(WindowsBuiltInRole.Administrator))
                     {
                         isAdmin = true;
                     }
