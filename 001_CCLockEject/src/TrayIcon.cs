@@ -811,7 +811,7 @@ namespace CCLockEject
         /// Asks the service for lock state and capabilities and refreshes the tray. ReturnValue
         /// maps the send result for the title: 1 for a reply, 2 for an unknown command, 3 for a
         /// controller failure, 4 for no service, and 0 for an exception. When displayMessage is
-        /// false, only the exception path updates the tray.
+        /// false, a failure to send is not shown.
         /// </summary>
         public void GetCurrentCapabilities(bool displayMessage)
         {
@@ -841,11 +841,8 @@ namespace CCLockEject
                         }
                     }
 
+                    // The reply updates the title itself, with the mapped message when it reports an error.
                     ProcessTheReceivedMessageFromTheService(sb, QUERY);
-                    if (displayMessage)
-                    {
-                        UpdateTrayNotificationItems(string.Empty, ReturnValue);
-                    }
 
                 }
                 else if (iResult == -1)

@@ -27,6 +27,8 @@ namespace ComputeCardLockEject.Tests
             Directory.CreateDirectory(Path.Combine(Folder, "wmi"));
             Environment.SetEnvironmentVariable("WMI_STANDIN_DIR", Path.Combine(Folder, "wmi"));
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(Folder, "log"));
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Folder, "registry"));
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Folder);
             string stubs = Bin;
             while (!Directory.Exists(Path.Combine(stubs, "stubs")))
             {
