@@ -88,6 +88,7 @@ namespace ComputeCardLockEject.Tests
             {
                 manager.Kill();
             }
+            Directory.Delete(Folder, true);
         }
     }
 

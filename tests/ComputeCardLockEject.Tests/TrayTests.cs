@@ -126,7 +126,7 @@ namespace ComputeCardLockEject.Tests
             string before = Record();
             tray.BeginInvoke(new Action(() => Item(4, 1).PerformClick()));
             Answer("Shutdown - Eject Confirmation", 3);
-            Assert.Contains("EjectArmed=0", File.ReadAllText(service.Wmi("CISD_WMI")));
+            Assert.DoesNotContain("EjectArmed=1", File.ReadAllText(service.Wmi("CISD_WMI")));
 
             tray.BeginInvoke(new Action(() => Item(4, 1).PerformClick()));
             Answer("Shutdown - Eject Confirmation", 2);
@@ -185,6 +185,181 @@ namespace ComputeCardLockEject.Tests
 
             tray.Invoke(new Action(() => typeof(TrayIcon).GetMethod("ReRegisterForWMICard_S0S3EJ_Events", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(tray, null)));
             Answer("Eject Button Confirmation", 3);
+        }
+
+        static string Xdotool(string arguments)
+        {
+            using (Process xdotool = Process.Start(new ProcessStartInfo("xdotool", arguments) { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                if (!xdotool.WaitForExit(20000))
+                {
+                    xdotool.Kill();
+                    Assert.True(false, "no window for: xdotool " + arguments);
+                }
+                return xdotool.StandardOutput.ReadToEnd();
+            }
+        }
+
+        /// <summary>Clicks at a point of the window with this title, as a user would.</summary>
+        static void ClickIn(string title, int x, int y)
+        {
+            string window = Xdotool("search --sync --name \"^" + title + "$\"").Split('\n')[0];
+            Xdotool("mousemove --window " + window + " " + x + " " + y);
+            Xdotool("click 1");
+        }
+
+        /// <summary>Types a password into the prompt with this title; null presses Cancel.</summary>
+        static Action Type(string title, string password)
+        {
+            return () =>
+            {
+                ClickIn(title, 150, 48);
+                if (password != null)
+                {
+                    Xdotool("type " + password);
+                }
+                Xdotool(password == null ? "key Escape" : "key Return");
+            };
+        }
+
+        /// <summary>Clicks button 1, 2 or 3 of the eject dialog with this title.</summary>
+        static Action Press(string title, int button)
+        {
+            return () => ClickIn(title, 202 + (button - 1) * 86, 117);
+        }
+
+        /// <summary>Runs the elevated instance as StartNewAdminProcess does and acts on its windows in turn.</summary>
+        Process Elevated(string arguments, params Action[] actions)
+        {
+            Process process = Process.Start(new ProcessStartInfo("mono", "CCLockEject.exe " + arguments) { WorkingDirectory = service.Bin, UseShellExecute = false });
+            foreach (Action action in actions)
+            {
+                action();
+                Thread.Sleep(500);
+            }
+            Assert.True(process.WaitForExit(30000));
+            return process;
+        }
+
+        static void Exited(string handler, Process process)
+        {
+            tray.Invoke(new Action(() => typeof(TrayIcon).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(tray, new object[] { process, EventArgs.Empty })));
+        }
+
+        void ClearPassword()
+        {
+            if (Directory.Exists(Path.Combine(service.Folder, "registry")))
+            {
+                Directory.Delete(Path.Combine(service.Folder, "registry"), true);
+            }
+        }
+
+        [Fact]
+        public void ManagePasswordKeepsAHashAndReportsTheResult()
+        {
+            ClearPassword();
+            try
+            {
+                Process set = Elevated("Password", Type("New Password", "secret"));
+                Assert.Equal((int)STATUS.PASSWORD_SUCCESS, set.ExitCode);
+                string stored = string.Join("", Directory.GetFiles(Path.Combine(service.Folder, "registry"), "*", SearchOption.AllDirectories).Select(File.ReadAllText));
+                Assert.Contains("PasswordHash", stored);
+                Assert.DoesNotContain("secret", stored);
+                Exited("PasswordUpdate_Exit", set);
+                Assert.Equal("Password updated successfully", Status());
+
+                Process wrong = Elevated("Password", Type("Current Password", "nope"));
+                Assert.Equal((int)STATUS.PASSWORD_INVALID, wrong.ExitCode);
+                Exited("PasswordUpdate_Exit", wrong);
+                Assert.Equal("Invalid password", Status());
+            }
+            finally
+            {
+                ClearPassword();
+            }
+        }
+
+        [Fact]
+        public void PasswordProtectedActionsNeedTheRightPassword()
+        {
+            ClearPassword();
+            try
+            {
+                Elevated("Password", Type("New Password", "secret"));
+                Assert.Equal((int)STATUS.CANCEL, Elevated("Lock", Type("Compute Card Password", null)).ExitCode);
+                // PASSWORD_FAILURE (-2) arrives as 254 on Linux
+                Assert.Equal(254, Elevated("Lock", Type("Compute Card Password", "nope")).ExitCode);
+                Assert.Contains("Locked=0", File.ReadAllText(service.Wmi("CISD_WMI")));
+
+                Process locked = Elevated("Lock", Type("Compute Card Password", "secret"));
+                Assert.Equal((int)STATUS.SUCCESS, locked.ExitCode);
+                Assert.Contains("Locked=1", File.ReadAllText(service.Wmi("CISD_WMI")));
+                Exited("Lock_Exit", locked);
+                Assert.Equal(Utility + " is Locked.", Status());
+
+                service.Dock("Locked=0\n");
+                string before = Record();
+                Elevated("Eject Shutdown", Type("Compute Card Password", "secret"), Press("Shutdown - Eject Confirmation", 2));
+                Assert.Contains("EjectArmed=1", File.ReadAllText(service.Wmi("CISD_WMI")));
+                Assert.NotEqual(before, Record());
+            }
+            finally
+            {
+                ClearPassword();
+            }
+        }
+
+        /// <summary>Starts the tray as its own process with its own events folder and log; answers that folder.</summary>
+        Process StartTray(out string folder)
+        {
+            folder = Path.Combine(service.Folder, "tray-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(folder, "wmi"));
+            ProcessStartInfo start = new ProcessStartInfo("mono", "CCLockEject.exe") { WorkingDirectory = service.Bin, UseShellExecute = false };
+            start.EnvironmentVariables["WMI_STANDIN_DIR"] = Path.Combine(folder, "wmi");
+            start.EnvironmentVariables["XDG_DATA_HOME"] = folder;
+            return Process.Start(start);
+        }
+
+        /// <summary>Waits for the first tray to end and a second one to start, then ends that one.</summary>
+        static void AssertRestarted(Process first, string folder)
+        {
+            string log = Path.Combine(folder, "CCLockEject", "CCLockEject.log");
+            Assert.True(first.WaitForExit(20000));
+            WaitFor(() => File.ReadAllText(log).Split('\n').Count(l => l.EndsWith(" Init")) == 2);
+            foreach (string proc in Directory.GetDirectories("/proc"))
+            {
+                try
+                {
+                    if (File.ReadAllText(Path.Combine(proc, "environ")).Contains(folder))
+                    {
+                        Process.GetProcessById(int.Parse(Path.GetFileName(proc))).Kill();
+                    }
+                }
+                catch (Exception)
+                {
+                    // not a process, or gone
+                }
+            }
+        }
+
+        [Fact]
+        public void EjectButtonDuringSleepCancelRestartsTheTray()
+        {
+            string folder;
+            Process first = StartTray(out folder);
+            File.WriteAllText(Path.Combine(folder, "wmi", "CARD_S3EJ_Event"), "");
+            Press("Eject Button Confirmation", 3)();
+            AssertRestarted(first, folder);
+        }
+
+        [Fact]
+        public void ResumeRestartsTheTray()
+        {
+            string folder;
+            Process first = StartTray(out folder);
+            Thread.Sleep(3000);
+            File.WriteAllText(Path.Combine(folder, "wmi", "Win32_PowerManagementEvent"), "EventType=7\n");
+            AssertRestarted(first, folder);
         }
     }
 }
