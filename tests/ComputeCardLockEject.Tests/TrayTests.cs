@@ -12,43 +12,59 @@ namespace ComputeCardLockEject.Tests
 {
     /// <summary>
     /// Runs one TrayIcon the way Program does, on a UI thread of its own, against the service under
-    /// the service control manager stand-in; the tests click its menu and answer its dialogs.
+    /// the service control manager stand-in (started first, by the collection's fixture).
     /// </summary>
+    public class TrayFixture : IDisposable
+    {
+        public TrayFixture()
+        {
+            string dock = Path.Combine(Environment.GetEnvironmentVariable("WMI_STANDIN_DIR"), "CISD_WMI");
+            File.WriteAllText(dock, "Locked=0\n");
+            ManualResetEvent ready = new ManualResetEvent(false);
+            Thread ui = new Thread(() =>
+            {
+                TrayTests.tray = new TrayIcon();
+                IntPtr handle = TrayTests.tray.Handle;
+                TrayTests.tray.Display(new string[0]);
+                TrayTests.startStatus = TrayTests.Item(0).Text;
+                TrayTests.startEnabled = new[] { TrayTests.Item(2).Enabled, TrayTests.Item(3).Enabled, TrayTests.Item(4).Enabled };
+                TrayTests.startDock = File.ReadAllText(dock);
+                ready.Set();
+                Application.Run();
+            }) { IsBackground = true };
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+            ready.WaitOne();
+        }
+
+        public void Dispose()
+        {
+            TrayTests.tray.Invoke(new Action(() =>
+            {
+                TrayTests.tray.LocalDispose();
+                Application.ExitThread();
+            }));
+        }
+    }
+
+    /// <summary>The tests click the tray's menu and answer its dialogs, as a user would.</summary>
     [Collection("service")]
-    public class TrayTests
+    public class TrayTests : IClassFixture<TrayFixture>
     {
         const string Utility = "Intel(R) Compute Card Lock/Unlock and Eject Utility";
-        static TrayIcon tray;
-        static string startStatus, startDock;
-        static bool[] startEnabled;
+        internal static TrayIcon tray;
+        internal static string startStatus, startDock;
+        internal static bool[] startEnabled;
         readonly ServiceFixture service;
 
         public TrayTests(ServiceFixture service)
         {
             this.service = service;
             service.Dock("Locked=0\n");
-            if (tray == null)
-            {
-                ManualResetEvent ready = new ManualResetEvent(false);
-                Thread ui = new Thread(() =>
-                {
-                    tray = new TrayIcon();
-                    IntPtr handle = tray.Handle;
-                    tray.Display(new string[0]);
-                    startStatus = Item(0).Text;
-                    startEnabled = new[] { Item(2).Enabled, Item(3).Enabled, Item(4).Enabled };
-                    startDock = File.ReadAllText(service.Wmi("CISD_WMI"));
-                    ready.Set();
-                    Application.Run();
-                }) { IsBackground = true };
-                ui.SetApartmentState(ApartmentState.STA);
-                ui.Start();
-                ready.WaitOne();
-            }
         }
 
         /// <summary>Status, Lock, Unlock, Eject (Hibernate and Eject, Shutdown and Eject), Manage Password.</summary>
-        static MenuItem Item(int index, int sub = -1)
+        internal static MenuItem Item(int index, int sub = -1)
         {
             NotifyIcon ni = (NotifyIcon)typeof(TrayIcon).GetField("ni", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tray);
             MenuItem item = ni.ContextMenu.MenuItems[index];
