@@ -2,8 +2,9 @@
 // Started with pairs of service name and executable path. A service starts when a client asks
 // (ServiceController.Start): its executable is loaded into this process, its own Main hands its
 // services to ServiceBase.Run, which Mono passes on to ServiceBase.RunService, set here; OnStart
-// follows. Each custom command is delivered to OnCustomCommand on a thread of its own. Ctrl+C
-// calls OnStop of the running services. Clients talk to it over the pipe named PipeName.
+// follows. Each custom command is delivered to OnCustomCommand on a thread of its own, once the
+// caller has its reply. Ctrl+C calls OnStop of the running services. Clients talk to it over the
+// pipe named PipeName.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -59,11 +60,21 @@ namespace ServiceControlManager
             }) { IsBackground = true }.Start();
 
             Console.WriteLine("Service control manager ready: " + string.Join(", ", services.Keys));
+            NamedPipeServerStream pipe = new NamedPipeServerStream(PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances);
             while (true)
             {
-                NamedPipeServerStream pipe = new NamedPipeServerStream(PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances);
                 pipe.WaitForConnection();
-                new Thread(() => Serve(pipe)).Start();
+                // the next instance keeps the pipe's name bound while this one closes
+                NamedPipeServerStream next = new NamedPipeServerStream(PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances);
+                Action delivery;
+                using (pipe)
+                {
+                    delivery = Serve(pipe);
+                }
+                // Under Mono the pipe that the service opens for its answer can close a descriptor number
+                // again once it is reused, so the next caller is taken only after that answer has gone.
+                delivery?.Invoke();
+                pipe = next;
             }
         }
 
@@ -77,31 +88,30 @@ namespace ServiceControlManager
             serviceBase.GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(instance, args);
         }
 
-        static void Serve(NamedPipeServerStream pipe)
+        static Action Serve(NamedPipeServerStream pipe)
         {
-            using (pipe)
-            using (StreamReader reader = new StreamReader(pipe))
-            using (StreamWriter writer = new StreamWriter(pipe) { AutoFlush = true })
+            Action delivery = null;
+            StreamReader reader = new StreamReader(pipe);
+            string reply;
+            try
             {
-                string reply;
-                try
+                lock (services)
                 {
-                    lock (services)
-                    {
-                        reply = Answer(reader.ReadLine().Split(' '));
-                    }
+                    reply = Answer(reader.ReadLine().Split(' '), out delivery);
                 }
-                catch (Exception e)
-                {
-                    reply = "ERROR " + (e.InnerException ?? e).Message.Replace('\n', ' ');
-                }
-                writer.WriteLine(reply);
             }
+            catch (Exception e)
+            {
+                reply = "ERROR " + (e.InnerException ?? e).Message.Replace('\n', ' ');
+            }
+            new StreamWriter(pipe) { AutoFlush = true }.WriteLine(reply);
+            return delivery;
         }
 
-        static string Answer(string[] request)
+        static string Answer(string[] request, out Action delivery)
         {
             Service service;
+            delivery = null;
             if (request[0] == "LIST")
             {
                 return string.Join(" ", services.Select(s => s.Key + "=" + (int)s.Value.Status));
@@ -137,10 +147,16 @@ namespace ServiceControlManager
                         return "ERROR The service is not running";
                     }
                     int command = int.Parse(request[2]);
-                    foreach (object instance in service.Instances)
+                    object[] instances = service.Instances;
+                    delivery = () =>
                     {
-                        new Thread(() => Call(instance, "OnCustomCommand", command)).Start();
-                    }
+                        foreach (object instance in instances)
+                        {
+                            Thread thread = new Thread(() => Call(instance, "OnCustomCommand", command));
+                            thread.Start();
+                            thread.Join(5000);
+                        }
+                    };
                     return "OK";
             }
             return "ERROR Unknown request";

@@ -67,9 +67,14 @@ namespace ComputeCardLockEject.Tests
         }
 
         /// <summary>Sends a custom command as the tray does and reads the reply from its pipe.</summary>
+        public ServiceController Controller()
+        {
+            return ServiceController.GetServices().First(s => s.ServiceName == ServiceName);
+        }
+
         public byte[] Send(int command, string pipe)
         {
-            ServiceController service = ServiceController.GetServices().First(s => s.ServiceName == ServiceName);
+            ServiceController service = Controller();
             if (service.Status != ServiceControllerStatus.Running)
             {
                 service.Start();

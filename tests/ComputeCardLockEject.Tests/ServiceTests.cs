@@ -64,7 +64,7 @@ namespace ComputeCardLockEject.Tests
         public void ShutdownRunsShutdownExeAndLogsTheUser()
         {
             service.Send(236, "QueryPipe");
-            ServiceController().ExecuteCommand(238);
+            service.Controller().ExecuteCommand(238);
             System.Threading.Thread.Sleep(2000);
             Assert.Contains("shutdown.exe -s -t 00", File.ReadAllText(service.Wmi("shutdown.record")));
             Assert.Contains("requested by user " + Environment.UserName, service.EventLog());
@@ -95,11 +95,6 @@ namespace ComputeCardLockEject.Tests
             {
                 service.StartManager();
             }
-        }
-
-        System.ServiceProcess.ServiceController ServiceController()
-        {
-            return System.ServiceProcess.ServiceController.GetServices().First(s => s.ServiceName == ServiceFixture.ServiceName);
         }
     }
 }

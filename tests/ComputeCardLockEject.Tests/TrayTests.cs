@@ -63,11 +63,15 @@ namespace ComputeCardLockEject.Tests
             service.Dock("Locked=0\n");
         }
 
+        static NotifyIcon Icon()
+        {
+            return (NotifyIcon)typeof(TrayIcon).GetField("ni", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tray);
+        }
+
         /// <summary>Status, Lock, Unlock, Eject (Hibernate and Eject, Shutdown and Eject), Manage Password.</summary>
         internal static MenuItem Item(int index, int sub = -1)
         {
-            NotifyIcon ni = (NotifyIcon)typeof(TrayIcon).GetField("ni", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tray);
-            MenuItem item = ni.ContextMenu.MenuItems[index];
+            MenuItem item = Icon().ContextMenu.MenuItems[index];
             return sub < 0 ? item : item.MenuItems[sub];
         }
 
@@ -127,7 +131,7 @@ namespace ComputeCardLockEject.Tests
             Click(2);
             Assert.Contains("Locked=1", File.ReadAllText(service.Wmi("CISD_WMI")));
             Assert.Equal(Utility + " is Locked.", Status());
-            Assert.Equal("Locked", tray.Invoke(new Func<string>(() => ((NotifyIcon)typeof(TrayIcon).GetField("ni", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tray)).Text)));
+            Assert.Equal("Locked", tray.Invoke(new Func<string>(() => Icon().Text)));
             Assert.Equal(new[] { false, true, false }, new[] { Item(2).Enabled, Item(3).Enabled, Item(4).Enabled });
 
             Click(3);
