@@ -537,7 +537,7 @@ namespace CCLockEject
             {
                 MethodInfo mi = typeof(NotifyIcon).GetMethod("ShowContextMenu",
                   BindingFlags.NonPublic | BindingFlags.Instance);
-                mi.Invoke(ni, null);
+                mi?.Invoke(ni, null);
             }
         }
 

@@ -126,6 +126,15 @@ namespace ComputeCardLockEject.Tests
         }
 
         [Fact]
+        public void LeftMouseUpOnTheIconKeepsTheTrayAndItsMenu()
+        {
+            MethodInfo onMouseUp = typeof(NotifyIcon).GetMethod("OnMouseUp", BindingFlags.NonPublic | BindingFlags.Instance);
+            tray.Invoke(new Action(() => onMouseUp.Invoke(Icon(), new object[] { new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0) })));
+            Click(0);
+            Assert.Equal(Utility + " is Unlocked.", Status());
+        }
+
+        [Fact]
         public void LockAndUnlockFollowTheDock()
         {
             Click(2);
