@@ -277,8 +277,11 @@ namespace Intel.ComputeCardLockEjectService
                                                                       ACTIVE_PIPES, PipeTransmissionMode.Byte, PipeOptions.Asynchronous,
                                                                       0, 4096, Environment.OSVersion.Platform == PlatformID.Win32NT ? ps : null))
                 {
-                    // wait for a client to connect to pipe
-                    pipeStream.WaitForConnection();
+                    // wait for a client to connect to pipe; a reply nobody collects is given up
+                    if (!pipeStream.WaitForConnectionAsync().Wait(DEFUALT_PIPE_TIMEOUT))
+                    {
+                        return false;
+                    }
 
                     //write back the response 
                     try
@@ -516,10 +519,12 @@ namespace Intel.ComputeCardLockEjectService
             try
             {
                 // set up a query
-                System.Management.ManagementObjectSearcher searcher = new System.Management.ManagementObjectSearcher("SELECT UserName FROM Win32_ComputerSystem");
-
-                // perform query and enumerate results
-                sResult = (String) searcher.Get().Cast<ManagementBaseObject>().First()["UserName"];
+                using (System.Management.ManagementObjectSearcher searcher = new System.Management.ManagementObjectSearcher("SELECT UserName FROM Win32_ComputerSystem"))
+                using (ManagementObjectCollection results = searcher.Get())
+                {
+                    // perform query and enumerate results
+                    sResult = (String) results.Cast<ManagementBaseObject>().First()["UserName"];
+                }
             }
             catch
             {

@@ -238,7 +238,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         readonly ManagementObject[] objects;
 
@@ -251,9 +251,13 @@ namespace System.Management
         {
             return objects.GetEnumerator();
         }
+
+        public void Dispose()
+        {
+        }
     }
 
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         readonly string query;
 
@@ -265,6 +269,10 @@ namespace System.Management
         public ManagementObjectCollection Get()
         {
             return StandIn.Instances(StandIn.ClassOf(query));
+        }
+
+        public void Dispose()
+        {
         }
     }
 

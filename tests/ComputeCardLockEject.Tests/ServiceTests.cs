@@ -25,6 +25,12 @@ namespace ComputeCardLockEject.Tests
         public void QueryAnswersLockStateAndCapabilities()
         {
             Assert.Equal(new byte[] { 0, 0, 3 }, Send(236, "QueryPipe"));
+
+            // a reply nobody collects is given up, so it does not answer the next query
+            service.Controller().ExecuteCommand(236);
+            System.Threading.Thread.Sleep(6000);
+            service.Dock("Locked=1\n");
+            Assert.Equal(new byte[] { 0, 1, 3 }, Send(236, "QueryPipe"));
         }
 
         [Fact]
