@@ -499,6 +499,7 @@ namespace CCLockEject
 
         private void UpdateComputeCardTrayNotificationIcon(int isLocked, int iconType)
         {
+            Icon previousIcon = ni.Icon;
             if (iconType == 0 || iconType == 1)
             {
                 if (isLocked == 1)
@@ -521,6 +522,7 @@ namespace CCLockEject
                     ni.Icon = new Icon(UNLOCKEDICON_BLACK, UNLOCKEDICON_BLACK.Size);
                 }
             }
+            previousIcon?.Dispose();
         }
 
         private void Icon_MouseClick(object sender, MouseEventArgs e)
@@ -633,10 +635,10 @@ namespace CCLockEject
         /// byte 0 for the result code (0 means success), the low four bits of byte 1 for the lock
         /// state, and the low two bits of byte 2 for the capability flags. Example: bytes 00 01 03
         /// mean no error, card locked, and both lock/unlock and eject supported. Bytes after the
-        /// third are ignored. Decoding or UI errors are logged and then rethrown, so callers must
-        /// catch them.
+        /// third are ignored. Answers whether the reply reported success. Decoding or UI errors are
+        /// logged and then rethrown, so callers must catch them.
         /// </summary>
-        private void ProcessTheReceivedMessageFromTheService(StringBuilder sb, int requestType)
+        private bool ProcessTheReceivedMessageFromTheService(StringBuilder sb, int requestType)
         {
             try
             {
@@ -799,6 +801,7 @@ namespace CCLockEject
                     // message instead of a locked/unlocked line.
                     UpdateTrayNotificationItems(error, 3);
                 }
+                return iCardResult == 0;
             }
             catch (Exception e)
             {
@@ -908,7 +911,8 @@ namespace CCLockEject
 
         /// <summary>
         /// In each case the assignment sets resumingFromSleep to true on Resume and to false on
-        /// Suspend. HANDLER is sent again after every power mode change, including status changes.
+        /// Suspend. HANDLER is sent again after every power mode change but Suspend, whose running-state
+        /// watcher its reply would subscribe again, status changes included.
         /// </summary>
         private void OnPowerChange(object s, PowerModeChangedEventArgs e)
         {
@@ -923,7 +927,7 @@ namespace CCLockEject
                 case PowerModes.Suspend:
                     resumingFromSleep = e.Mode == PowerModes.Resume;
                     DeRegisterForWMICard_S0EJ_Event();
-                    break;
+                    return;
             }
 
             RegisterSetSoftwareStatus(0);
@@ -1292,8 +1296,10 @@ namespace CCLockEject
         {
             if (_passwordManager.PasswordProtected())
             {
-                StartNewAdminProcess("Eject Shutdown");
-                _adminProcess.Exited += ShutdownEject_Exited;
+                if (StartNewAdminProcess("Eject Shutdown"))
+                {
+                    _adminProcess.Exited += ShutdownEject_Exited;
+                }
             }
             else
             {
@@ -1339,8 +1345,10 @@ namespace CCLockEject
         {
             if (_passwordManager.PasswordProtected())
             {
-                StartNewAdminProcess("Eject Hibernate");
-                _adminProcess.Exited += HibernateEject_Exited;
+                if (StartNewAdminProcess("Eject Hibernate"))
+                {
+                    _adminProcess.Exited += HibernateEject_Exited;
+                }
             }
             else
             {
@@ -1453,8 +1461,10 @@ namespace CCLockEject
                         }
                     }
 
-                    ProcessTheReceivedMessageFromTheService(sb, Convert.ToInt32(EJECT));
-                    GetCurrentCapabilities(true);
+                    if (ProcessTheReceivedMessageFromTheService(sb, Convert.ToInt32(EJECT)))
+                    {
+                        GetCurrentCapabilities(true);
+                    }
                 }
                 else
                 {
@@ -1475,8 +1485,10 @@ namespace CCLockEject
         {
             if (_passwordManager.PasswordProtected())
             {
-                this.StartNewAdminProcess("Lock");
-                _adminProcess.Exited += Lock_Exit;
+                if (this.StartNewAdminProcess("Lock"))
+                {
+                    _adminProcess.Exited += Lock_Exit;
+                }
             }
             else
             {
@@ -1504,9 +1516,11 @@ namespace CCLockEject
                         }
                     }
 
-                    ProcessTheReceivedMessageFromTheService(sb, Convert.ToInt32(LOCK));
-                    GetCurrentCapabilities(true);
-                    ReturnValue = STATUS.SUCCESS;
+                    if (ProcessTheReceivedMessageFromTheService(sb, Convert.ToInt32(LOCK)))
+                    {
+                        GetCurrentCapabilities(true);
+                        ReturnValue = STATUS.SUCCESS;
+                    }
                 }
                 else
                 {
@@ -1576,8 +1590,10 @@ namespace CCLockEject
         {
             if (_passwordManager.PasswordProtected())
             {
-                this.StartNewAdminProcess("Unlock");
-                _adminProcess.Exited += Unlock_Exit;
+                if (this.StartNewAdminProcess("Unlock"))
+                {
+                    _adminProcess.Exited += Unlock_Exit;
+                }
             }
             else
             {
@@ -1603,9 +1619,11 @@ namespace CCLockEject
                             sb.Append(temp);
                         }
                     }
-                    ProcessTheReceivedMessageFromTheService(sb, Convert.ToInt32(UNLOCK));
-                    GetCurrentCapabilities(true);
-                    ReturnValue = STATUS.SUCCESS;
+                    if (ProcessTheReceivedMessageFromTheService(sb, Convert.ToInt32(UNLOCK)))
+                    {
+                        GetCurrentCapabilities(true);
+                        ReturnValue = STATUS.SUCCESS;
+                    }
                 }
                 else
                 {
@@ -1874,13 +1892,15 @@ namespace CCLockEject
         #region Password Settings
         private void PasswordSettingsHandler(object sender, EventArgs e)
         {
-            this.StartNewAdminProcess("Password");
-            try
+            if (this.StartNewAdminProcess("Password"))
             {
-                _adminProcess.Exited += PasswordUpdate_Exit;
-            }
-            catch
-            {
+                try
+                {
+                    _adminProcess.Exited += PasswordUpdate_Exit;
+                }
+                catch
+                {
+                }
             }
         }
 

@@ -147,6 +147,11 @@ namespace ComputeCardLockEject.Tests
             Assert.Contains("Locked=0", File.ReadAllText(service.Wmi("CISD_WMI")));
             Assert.Equal(Utility + " is Unlocked.", Status());
             Assert.Equal(new[] { true, false, true }, new[] { Item(2).Enabled, Item(3).Enabled, Item(4).Enabled });
+
+            // the dock refuses the request: its answer stays on the status line
+            service.Dock("Locked=0\nCapabilities=2\n");
+            Click(2);
+            Assert.Equal("The Compute Card does not support this request.", Status());
         }
 
         [Fact]
@@ -325,6 +330,9 @@ namespace ComputeCardLockEject.Tests
                 Assert.Contains("Locked=1", File.ReadAllText(service.Wmi("CISD_WMI")));
                 Exited("Lock_Exit", locked);
                 Assert.Equal(Utility + " is Locked.", Status());
+
+                service.Dock("Locked=0\nCapabilities=2\n");
+                Assert.Equal((int)STATUS.ERROR, Elevated("Lock", Type("Compute Card Password", "secret")).ExitCode);
 
                 service.Dock("Locked=0\n");
                 string before = Record();
