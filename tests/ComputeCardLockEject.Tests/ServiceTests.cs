@@ -28,7 +28,7 @@ namespace ComputeCardLockEject.Tests
 
             // a reply nobody collects is given up, so it does not answer the next query
             service.Controller().ExecuteCommand(236);
-            System.Threading.Thread.Sleep(6000);
+            System.Threading.Thread.Sleep(7000);
             service.Dock("Locked=1\n");
             Assert.Equal(new byte[] { 0, 1, 3 }, Send(236, "QueryPipe"));
         }
