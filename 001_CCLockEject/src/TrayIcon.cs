@@ -911,8 +911,8 @@ namespace CCLockEject
 
         /// <summary>
         /// In each case the assignment sets resumingFromSleep to true on Resume and to false on
-        /// Suspend. HANDLER is sent again after every power mode change but Suspend, whose running-state
-        /// watcher its reply would subscribe again, status changes included.
+        /// Suspend. HANDLER is sent again after every other power mode change, status changes
+        /// included; not after Suspend, because its reply would subscribe the running-state watcher again.
         /// </summary>
         private void OnPowerChange(object s, PowerModeChangedEventArgs e)
         {
