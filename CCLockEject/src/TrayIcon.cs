@@ -95,7 +95,7 @@ namespace CCLockEject
         #region General Constants
         private const int APPERROR = 100;
             private const int SERVICEERROR = 101;
-            private const int DEFUALT_PIPE_TIMEOUT = 5000;
+            private const int DEFAULT_PIPE_TIMEOUT = 5000;
             private const int WM_CLOSE = 16;
         #endregion
 
@@ -836,7 +836,7 @@ namespace CCLockEject
                         // The reply is read until the service closes the pipe. Lines are joined
                         // with their line breaks removed, so the Base64 text arrives as one
                         // string.
-                        NPClientStream.Connect(DEFUALT_PIPE_TIMEOUT);
+                        NPClientStream.Connect(DEFAULT_PIPE_TIMEOUT);
                         string temp;
                         while ((temp = sr.ReadLine()) != null)
                         {
@@ -1025,7 +1025,7 @@ namespace CCLockEject
                         using (NamedPipeClientStream NPClientStream = new NamedPipeClientStream(@".", EjectHandlerDockCardCommunicationPipe, PipeDirection.InOut))
                         using (StreamReader sr = new StreamReader(NPClientStream))
                         {
-                            NPClientStream.Connect(DEFUALT_PIPE_TIMEOUT);
+                            NPClientStream.Connect(DEFAULT_PIPE_TIMEOUT);
 
                             string temp;
                             while ((temp = sr.ReadLine()) != null)
@@ -1453,7 +1453,7 @@ namespace CCLockEject
                     using (NamedPipeClientStream NPClientStream = new NamedPipeClientStream(@".", EjectCardCommunicationPipe, PipeDirection.In))
                     using (StreamReader sr = new StreamReader(NPClientStream))
                     {
-                        NPClientStream.Connect(DEFUALT_PIPE_TIMEOUT);
+                        NPClientStream.Connect(DEFAULT_PIPE_TIMEOUT);
                         string temp;
                         while ((temp = sr.ReadLine()) != null)
                         {
@@ -1508,7 +1508,7 @@ namespace CCLockEject
                     using (NamedPipeClientStream NPClientStream = new NamedPipeClientStream(@".", LockCardCommunicationPipe, PipeDirection.In))
                     using (StreamReader sr = new StreamReader(NPClientStream))
                     {
-                        NPClientStream.Connect(DEFUALT_PIPE_TIMEOUT);
+                        NPClientStream.Connect(DEFAULT_PIPE_TIMEOUT);
                         string temp;
                         while ((temp = sr.ReadLine()) != null)
                         {
@@ -1612,7 +1612,7 @@ namespace CCLockEject
                     using (NamedPipeClientStream NPClientStream = new NamedPipeClientStream(@".", UnlockCardCommunicationPipe, PipeDirection.In))
                     using (StreamReader sr = new StreamReader(NPClientStream))
                     {
-                        NPClientStream.Connect(DEFUALT_PIPE_TIMEOUT);
+                        NPClientStream.Connect(DEFAULT_PIPE_TIMEOUT);
                         string temp;
                         while ((temp = sr.ReadLine()) != null)
                         {

@@ -27,7 +27,7 @@ namespace Intel.ComputeCardLockEjectService
         private const int HANDLER = 0xED;
         private const int SHUTDOWN = 0xEE;
         private const int ACTIVE_PIPES = 10;
-        private const int DEFUALT_PIPE_TIMEOUT = 5000;
+        private const int DEFAULT_PIPE_TIMEOUT = 5000;
 
         private System.ComponentModel.IContainer components;
 
@@ -278,7 +278,7 @@ namespace Intel.ComputeCardLockEjectService
                                                                       0, 4096, Environment.OSVersion.Platform == PlatformID.Win32NT ? ps : null))
                 {
                     // wait for a client to connect to pipe; a reply nobody collects is given up
-                    if (!pipeStream.WaitForConnectionAsync().Wait(DEFUALT_PIPE_TIMEOUT))
+                    if (!pipeStream.WaitForConnectionAsync().Wait(DEFAULT_PIPE_TIMEOUT))
                     {
                         return false;
                     }
