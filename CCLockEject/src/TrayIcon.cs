@@ -5,18 +5,14 @@ using System.Text;
 using Microsoft.Win32;
 using System.Management;
 using System.Threading;
-using System.Runtime.InteropServices;
 using System.Reflection;
 using System.Drawing;
 using System.Windows.Forms;
 using System.Security.Principal;
 using System.Security.Claims;
 using System.Collections.Generic;
-using System.Security.Cryptography;
-using System.Diagnostics.Eventing.Reader;
 using System.IO;
 using System.IO.Pipes;
-using System.Drawing.Imaging;
 
 namespace CCLockEject
 {
@@ -201,12 +197,11 @@ namespace CCLockEject
 
             #region WndProc
             /// <summary>
-            /// 0x0010 is WM_CLOSE. The application exits when Windows asks the hidden form to
-            /// close, for example at logoff.
+            /// The application exits when Windows asks the hidden form to close, for example at logoff.
             /// </summary>
             protected override void WndProc(ref Message m)
             {
-                if (m.Msg == 0x0010)
+                if (m.Msg == WM_CLOSE)
                 {
                     Application.Exit();
                     Close();
@@ -1422,20 +1417,12 @@ namespace CCLockEject
 
         private void RequestBIOSEjectCardAfterSystemShutdown()
         {
-            int RequestResult = 0;
-
-            RequestResult = SendCommandToService(EJECT);
-
-            CheckEjectStatus(RequestResult);
+            CheckEjectStatus(SendCommandToService(EJECT));
         }
 
         private void RequestBIOSEjectCardAfterSystemHibernate()
         {
-            int RequestResult = 0;
-            
-            RequestResult = SendCommandToService(EJECT);
-
-            CheckEjectStatus(RequestResult);
+            CheckEjectStatus(SendCommandToService(EJECT));
         }
 
         /// <summary>
@@ -1461,7 +1448,7 @@ namespace CCLockEject
                         }
                     }
 
-                    if (ProcessTheReceivedMessageFromTheService(sb, Convert.ToInt32(EJECT)))
+                    if (ProcessTheReceivedMessageFromTheService(sb, EJECT))
                     {
                         GetCurrentCapabilities(true);
                     }
@@ -1516,7 +1503,7 @@ namespace CCLockEject
                         }
                     }
 
-                    if (ProcessTheReceivedMessageFromTheService(sb, Convert.ToInt32(LOCK)))
+                    if (ProcessTheReceivedMessageFromTheService(sb, LOCK))
                     {
                         GetCurrentCapabilities(true);
                         ReturnValue = STATUS.SUCCESS;
@@ -1619,7 +1606,7 @@ namespace CCLockEject
                             sb.Append(temp);
                         }
                     }
-                    if (ProcessTheReceivedMessageFromTheService(sb, Convert.ToInt32(UNLOCK)))
+                    if (ProcessTheReceivedMessageFromTheService(sb, UNLOCK))
                     {
                         GetCurrentCapabilities(true);
                         ReturnValue = STATUS.SUCCESS;
