@@ -147,10 +147,10 @@ namespace CCLockEject
 
             public int EjectCapabilitySupport
             {
-                get { return _bEjectCapabilitySupport; }
+                get { return _EjectCapabilitySupport; }
                 set
                 {
-                    _bEjectCapabilitySupport = value;
+                    _EjectCapabilitySupport = value;
                 }
             }
 
@@ -242,7 +242,7 @@ namespace CCLockEject
             /// </summary>
             private int _PreviousLockStatus = -1;
             private int _LockUnlockCapabilitySupport = -1;
-            private int _bEjectCapabilitySupport = -1;
+            private int _EjectCapabilitySupport = -1;
             private int _CardIsCurrentlyLocked = -1;
 
             private LogWriter _log;
@@ -638,11 +638,11 @@ namespace CCLockEject
             try
             {
                 //convert ASCII to byte array - this value should come from the service
-                byte[] arrInt = Convert.FromBase64String(sb.ToString());
+                byte[] replyBytes = Convert.FromBase64String(sb.ToString());
 
-                byte mask1 = 0x03;
-                byte mask2 = 0x0F;
-                byte mask3 = 0xFF;
+                byte capabilityMask = 0x03;
+                byte lockStateMask = 0x0F;
+                byte resultMask = 0xFF;
 
                 int iCardResult = 0;
                 int iCardIsLocked = 0;
@@ -651,39 +651,39 @@ namespace CCLockEject
 
                 int iSoftwareMessageStatusValue = 1;
 
-                int iCounter1 = 0;
+                int iByteIndex = 0;
 
-                foreach (byte bcardbyte in arrInt)
+                foreach (byte bcardbyte in replyBytes)
                 {
 
-                    if (iCounter1 == 0)
+                    if (iByteIndex == 0)
                     {
                         // 00 means no error; anything else is the error code
-                        iCardResult = bcardbyte & mask3;
+                        iCardResult = bcardbyte & resultMask;
                     }
 
-                    if (iCounter1 == 1)
+                    if (iByteIndex == 1)
                     {
                         // Lock state is only taken when its nibble is nonzero. A zero byte leaves
                         // iCardIsLocked at its initial 0, so both cases read as unlocked.
-                        if ((bcardbyte & mask2) != 0)
+                        if ((bcardbyte & lockStateMask) != 0)
                         {
-                            iCardIsLocked = bcardbyte & mask2;
+                            iCardIsLocked = bcardbyte & lockStateMask;
                             //now we have card is locked value  //0 - 15
                         }
                     }
 
-                    if (iCounter1 == 2)
+                    if (iByteIndex == 2)
                     {
                         // A zero capability field leaves the value at 0, which the QUERY branch
                         // below turns into "neither lock nor eject supported".
-                        if ((bcardbyte & mask1) != 0)
+                        if ((bcardbyte & capabilityMask) != 0)
                         {
                             //now we have card is locked "can be locked" value //0 - 3
-                            iCardCanBeLockedUnlocked = bcardbyte & mask1;
+                            iCardCanBeLockedUnlocked = bcardbyte & capabilityMask;
                         }
                     }
-                    iCounter1++;
+                    iByteIndex++;
 
                 }
 
@@ -1219,9 +1219,9 @@ namespace CCLockEject
               
                 }
             }
-            catch (Exception ghh)
+            catch (Exception ex)
             {
-                _log.LogWrite("HandleS3Event Exception: " + ghh.Message);
+                _log.LogWrite("HandleS3Event Exception: " + ex.Message);
             }
         }
 
@@ -1393,21 +1393,21 @@ namespace CCLockEject
             try
             {
                 Thread.Sleep(APPERROR);
-                using (ManagementClass oss =
+                using (ManagementClass osClass =
                                 new ManagementClass("Win32_OperatingSystem"))
                 {
-                    oss.Get();
-                    oss.Scope.Options.EnablePrivileges = true;
+                    osClass.Get();
+                    osClass.Scope.Options.EnablePrivileges = true;
 
-                    ManagementBaseObject paramss = oss.GetMethodParameters("Win32Shutdown");
-                    paramss["Flags"] = "1"; // default with force
-                    paramss["Reserved"] = "0";
+                    ManagementBaseObject inParams = osClass.GetMethodParameters("Win32Shutdown");
+                    inParams["Flags"] = "1"; // default with force
+                    inParams["Reserved"] = "0";
                     // Unhooked before shutdown so the power-mode handler does not resubscribe or
                     // query the service while the system is going down.
                     SystemEvents.PowerModeChanged -= OnPowerChange;
-                    foreach (ManagementObject operatingSystem in oss.GetInstances())
+                    foreach (ManagementObject operatingSystem in osClass.GetInstances())
                     {
-                        operatingSystem.InvokeMethod("Win32Shutdown", paramss,
+                        operatingSystem.InvokeMethod("Win32Shutdown", inParams,
                                                         null);
                     }
                 }
