@@ -78,7 +78,7 @@ namespace Intel.ComputeCardLockEjectService
             }
             catch (Exception ex)
             {
-                EventLog.WriteEntry(sSource, "There was an error attempting to start the Intel(R) Compute Card Dock Lock/Unlock and Eject Service. The reported error is: " + ex.Message.ToString());
+                EventLog.WriteEntry(sSource, "There was an error attempting to start the Intel(R) Compute Card Dock Lock/Unlock and Eject Service. The reported error is: " + ex.Message);
                 throw;
             }
         }
@@ -91,7 +91,7 @@ namespace Intel.ComputeCardLockEjectService
             }
             catch (Exception ex)
             {
-                EventLog.WriteEntry(sSource, "There was an error attempting to stop the Intel(R) Compute Card Dock Lock/Unlock and Eject Service. The reported error is: " + ex.Message.ToString());
+                EventLog.WriteEntry(sSource, "There was an error attempting to stop the Intel(R) Compute Card Dock Lock/Unlock and Eject Service. The reported error is: " + ex.Message);
             }
         }
 
@@ -175,19 +175,19 @@ namespace Intel.ComputeCardLockEjectService
                 switch(iCommandType)
                 {
                     case (LOCK):
-                        EventLog.WriteEntry(sSource, "The Intel(R) Compute Card Dock Lock/Unlock and Eject Service encountered an error while attempting to execute the Lock command. The reported error is: " + ex.Message.ToString());
+                        EventLog.WriteEntry(sSource, "The Intel(R) Compute Card Dock Lock/Unlock and Eject Service encountered an error while attempting to execute the Lock command. The reported error is: " + ex.Message);
                         break;
                     case (UNLOCK):
-                        EventLog.WriteEntry(sSource, "The Intel(R) Compute Card Dock Lock/Unlock and Eject Service encountered an error while attempting to execute the Unlock command. The reported error is: " + ex.Message.ToString());
+                        EventLog.WriteEntry(sSource, "The Intel(R) Compute Card Dock Lock/Unlock and Eject Service encountered an error while attempting to execute the Unlock command. The reported error is: " + ex.Message);
                         break;
                     case (EJECT):
-                        EventLog.WriteEntry(sSource, "The Intel(R) Compute Card Dock Lock/Unlock and Eject Service encountered an error while attempting to execute the Eject command. The reported error is: " + ex.Message.ToString());
+                        EventLog.WriteEntry(sSource, "The Intel(R) Compute Card Dock Lock/Unlock and Eject Service encountered an error while attempting to execute the Eject command. The reported error is: " + ex.Message);
                         break;
                     case (QUERY):
-                        EventLog.WriteEntry(sSource, "The Intel(R) Compute Card Dock Lock/Unlock and Eject Service encountered an error while attempting to execute the Query command. The reported error is: " + ex.Message.ToString());
+                        EventLog.WriteEntry(sSource, "The Intel(R) Compute Card Dock Lock/Unlock and Eject Service encountered an error while attempting to execute the Query command. The reported error is: " + ex.Message);
                         break;
                     default:
-                        EventLog.WriteEntry(sSource, "The Intel(R) Compute Card Dock Lock/Unlock and Eject Service encountered an error while attempting to execute unknown command " + iCommandType.ToString() + ". The reported error is: " + ex.Message.ToString());
+                        EventLog.WriteEntry(sSource, "The Intel(R) Compute Card Dock Lock/Unlock and Eject Service encountered an error while attempting to execute unknown command " + iCommandType.ToString() + ". The reported error is: " + ex.Message);
                         break;
                 }
             }
@@ -255,8 +255,8 @@ namespace Intel.ComputeCardLockEjectService
                 var sidAU = new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null);
                 PipeAccessRule parAU = new PipeAccessRule(sidAU, PipeAccessRights.ReadWrite, AccessControlType.Allow);
 
-                var sidAA = new SecurityIdentifier(WellKnownSidType.NetworkSid, null);
-                PipeAccessRule parAA = new PipeAccessRule(sidAA, PipeAccessRights.ReadWrite, AccessControlType.Deny);
+                var sidNW = new SecurityIdentifier(WellKnownSidType.NetworkSid, null);
+                PipeAccessRule parNW = new PipeAccessRule(sidNW, PipeAccessRights.ReadWrite, AccessControlType.Deny);
 
                 var sidNS = new SecurityIdentifier(WellKnownSidType.NetworkServiceSid, null);
                 PipeAccessRule parNS = new PipeAccessRule(sidNS, PipeAccessRights.ReadWrite, AccessControlType.Deny);
@@ -268,7 +268,7 @@ namespace Intel.ComputeCardLockEjectService
                 PipeAccessRule parWS = new PipeAccessRule(sidWS, PipeAccessRights.ReadWrite, AccessControlType.Allow);
 
                 ps.AddAccessRule(parAU);
-                ps.AddAccessRule(parAA);
+                ps.AddAccessRule(parNW);
                 ps.AddAccessRule(parNS);
                 ps.AddAccessRule(parNCO);
                 ps.AddAccessRule(parWS);
@@ -353,7 +353,7 @@ namespace Intel.ComputeCardLockEjectService
             }
             catch(Exception ex)
             {
-                EventLog.WriteEntry(sSource, "The Intel(R) Compute Card Dock Lock/Unlock and Eject Service encountered an error: " + ex.Message.ToString());
+                EventLog.WriteEntry(sSource, "The Intel(R) Compute Card Dock Lock/Unlock and Eject Service encountered an error: " + ex.Message);
 
                 data.Clear();
                 byte[] errorMessage = new byte[128];
@@ -414,7 +414,7 @@ namespace Intel.ComputeCardLockEjectService
                 
                 sbResult.Append(Convert.ToBase64String(errorMessage));
 
-                EventLog.WriteEntry(this.sSource, "The Intel(R) Compute Card Dock Lock/Unlock and Eject Service encountered an error: " + ex.Message.ToString());
+                EventLog.WriteEntry(this.sSource, "The Intel(R) Compute Card Dock Lock/Unlock and Eject Service encountered an error: " + ex.Message);
             }
 
             return sbResult.ToString();
@@ -493,7 +493,7 @@ namespace Intel.ComputeCardLockEjectService
             }
             catch (Exception ex)
             {
-                EventLog.WriteEntry(sSource, "The Intel(R) Compute Card Dock Lock/Unlock and Eject Service encountered an error: " + ex.Message.ToString());
+                EventLog.WriteEntry(sSource, "The Intel(R) Compute Card Dock Lock/Unlock and Eject Service encountered an error: " + ex.Message);
 
                 sbResult.Clear();
                 byte[] errorMessage = new byte[128];
@@ -507,9 +507,7 @@ namespace Intel.ComputeCardLockEjectService
 
         private bool ValidateUserRights()
         {
-            bool result = true;
-
-            return result;
+            return true;
         }
 
         private String GetCurrentUser()
@@ -546,7 +544,7 @@ namespace Intel.ComputeCardLockEjectService
             }
             catch (Exception ex)
             {
-                EventLog.WriteEntry(sSource, "The Intel(R) Compute Card Dock Lock/Unlock and Eject Service encountered an error while attempting to power down the system: " + ex.Message.ToString());
+                EventLog.WriteEntry(sSource, "The Intel(R) Compute Card Dock Lock/Unlock and Eject Service encountered an error while attempting to power down the system: " + ex.Message);
             }
         }
 
